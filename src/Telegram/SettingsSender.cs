@@ -1,0 +1,6 @@
+namespace PririTor.Classes.Telegram
+{
+    internal class SettingsSender
+    {
+    }
+}

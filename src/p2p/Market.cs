@@ -1,0 +1,8 @@
+namespace PririTor.Classes.p2p
+{
+    internal class Market
+    {
+
+
+    }
+}
