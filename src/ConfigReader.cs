@@ -57,6 +57,27 @@ namespace PririTor.Classes
 
         }
         /// <summary>
+        /// Этот метод выдает адрес сервера Telegram Bot API из файла конфиг
+        /// </summary>
+        /// <returns></returns>
+        public string GetBotApiUrl()
+        {
+            try
+            {
+                string result = config["bot"]["apiUrl"].ToString();
+                if (string.IsNullOrEmpty(result))
+                {
+                    throw new Exception("Ошибка чтения адреса Bot API");
+                }
+                return result;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+                return string.Empty;
+            }
+        }
+        /// <summary>
         /// Чтение имя коллекции MongoDB, в которой хранятся id последнего сообщения меню
         /// </summary>
         /// <returns></returns>

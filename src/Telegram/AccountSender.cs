@@ -4,6 +4,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot;
 using PririTor.Classes.MongoDB;
 using PririTor.Classes.Netherium_Service;
+using System.Globalization;
 using System.Numerics;
 
 
@@ -18,7 +19,7 @@ namespace PririTor.Classes.Telegram
         //  отправка сообщения с кнопкой перевода монет
         public static async Task TransferCoinsAsync(TelegramBotClient botClient, DBAccountManager accountManager, CallbackQuery callbackQuery, CancellationToken cancellationToken)
         {
-            await botClient.SendTextMessageAsync(
+            await botClient.SendMessage(
                 chatId: callbackQuery.Message.Chat.Id,
                 text: $"Введите адрес кошелька или никнейм",
                 replyMarkup: new ForceReplyMarkup { Selective = true, InputFieldPlaceholder = "Адрес кошелька/ник аккаунта" },
@@ -27,7 +28,7 @@ namespace PririTor.Classes.Telegram
             await accountManager.UpdateUserNameAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.Chat.Username.Replace("@", ""));
             try
             {
-                await botClient.DeleteMessageAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, cancellationToken);
+                await botClient.DeleteMessage(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, cancellationToken);
             }
             catch (Exception)
             { }
@@ -37,7 +38,7 @@ namespace PririTor.Classes.Telegram
         {
             await RequestTransferAddressAsync(accountManager, update, botClient, cancellationToken);
             await accountManager.UpdateUserNameAsync(update.Message.Chat.Id, update.Message.Chat.Username.Replace("@", ""));
-            await botClient.SendTextMessageAsync(
+            await botClient.SendMessage(
                 chatId: update.Message.Chat.Id,
                 text: $"Ожидаю данные:",
                 replyMarkup: new ForceReplyMarkup { Selective = true, InputFieldPlaceholder = "Адрес кошелька/ник аккаунта и кол-во монет" },
@@ -47,7 +48,7 @@ namespace PririTor.Classes.Telegram
             {
                 var result = await dBMenuManager.GetUserMenuID(update.Message.Chat.Id);
                 if (result != default)
-                { await botClient.DeleteMessageAsync(update.Message.Chat.Id, result, cancellationToken); }
+                { await botClient.DeleteMessage(update.Message.Chat.Id, result, cancellationToken); }
 
             }
             catch (Exception)
@@ -60,14 +61,14 @@ namespace PririTor.Classes.Telegram
             string userAddress = await accountManager.GetUserWalletAddressAsync(callbackQuery.Message.Chat.Id);
             if (string.IsNullOrEmpty(userAddress))
             {
-                await botClient.SendTextMessageAsync(chatId: callbackQuery.Message.Chat.Id, text: "У вас нет активного кошелька, чтобы его добавить воспользуйтесь /set_wallet", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callbackQuery.Message.Chat.Id, text: "У вас нет активного кошелька, чтобы его добавить воспользуйтесь /set_wallet", cancellationToken: cancellationToken);
                 return;
             }
             decimal balance = await garsatroService.GetAccountBalanceAsync(userAddress);
-            await botClient.SendTextMessageAsync(chatId: callbackQuery.Message.Chat.Id, text: $"Ваш баланс {balance} GARSATRO", cancellationToken: cancellationToken);
+            await botClient.SendMessage(chatId: callbackQuery.Message.Chat.Id, text: $"Ваш баланс {balance} GARSATRO", cancellationToken: cancellationToken);
             try
             {
-                await botClient.DeleteMessageAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, cancellationToken);
+                await botClient.DeleteMessage(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, cancellationToken);
             }
             catch (Exception)
             { }
@@ -81,21 +82,21 @@ namespace PririTor.Classes.Telegram
             string userAddress = await accountManager.GetUserWalletAddressAsync(update.Message.Chat.Id);
             if (string.IsNullOrEmpty(userAddress))
             {
-                await botClient.SendTextMessageAsync(chatId: update.Message.Chat.Id, text: "У вас нет активного кошелька, чтобы его добавить воспользуйтесь /set_wallet", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: update.Message.Chat.Id, text: "У вас нет активного кошелька, чтобы его добавить воспользуйтесь /set_wallet", cancellationToken: cancellationToken);
                 return;
             }
             decimal balance = await garsatroService.GetAccountBalanceAsync(userAddress);
-            await botClient.SendTextMessageAsync(chatId: update.Message.Chat.Id, text: $"Ваш баланс {balance} GARSATRO", cancellationToken: cancellationToken);
+            await botClient.SendMessage(chatId: update.Message.Chat.Id, text: $"Ваш баланс {balance} GARSATRO", cancellationToken: cancellationToken);
             try
             {
                 var result = await dBMenuManager.GetUserMenuID(update.Message.Chat.Id);
                 if (result != default)
-                { await botClient.DeleteMessageAsync(update.Message.Chat.Id, result, cancellationToken); }
+                { await botClient.DeleteMessage(update.Message.Chat.Id, result, cancellationToken); }
 
             }
             catch (Exception)
             {
-                await botClient.SendTextMessageAsync(chatId: update.Message.Chat.Id, text: "Ошибка получения данных", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: update.Message.Chat.Id, text: "Ошибка получения данных", cancellationToken: cancellationToken);
             }
             await MenuSender.SendFuncInlineKeyboard(botClient, update, cancellationToken);
 
@@ -116,17 +117,17 @@ namespace PririTor.Classes.Telegram
                 decimal balance = await garsatroService.GetAccountBalanceAsync(address);
 
 
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId: callback.Message.Chat.Id,
                     text: $"Адрес кошелька: `{address}`\r\nБаланс кошелька: {balance}",
                     parseMode: ParseMode.Markdown,
                     cancellationToken: cancellationToken);
-                await botClient.DeleteMessageAsync(callback.Message.Chat.Id, callback.Message.MessageId, cancellationToken);
+                await botClient.DeleteMessage(callback.Message.Chat.Id, callback.Message.MessageId, cancellationToken);
                 await MenuSender.SendFuncInlineKeyboard(botClient, callback, cancellationToken);
             }
             catch (Exception)
             {
-                await botClient.SendTextMessageAsync(chatId: callback.Message.Chat.Id, text: $"Ошибка получения данных", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Ошибка получения данных", cancellationToken: cancellationToken);
 
             }
 
@@ -137,9 +138,9 @@ namespace PririTor.Classes.Telegram
         {
             try
             {
-                await botClient.DeleteMessageAsync(callback.Message.Chat.Id, callback.Message.MessageId, cancellationToken);
+                await botClient.DeleteMessage(callback.Message.Chat.Id, callback.Message.MessageId, cancellationToken);
 
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId: callback.Message.Chat.Id,
                     text: "Жду приватный ключ аккаунта",
                     replyMarkup: new ForceReplyMarkup { Selective = true },
@@ -154,11 +155,16 @@ namespace PririTor.Classes.Telegram
         {
 
 
-            var result = await dBMenuManager.GetUserMenuID(update.Message.Chat.Id);
-            if (result != default)
-            { await botClient.DeleteMessageAsync(update.Message.Chat.Id, result, cancellationToken); }
+            try
+            {
+                var result = await dBMenuManager.GetUserMenuID(update.Message.Chat.Id);
+                if (result != default)
+                { await botClient.DeleteMessage(update.Message.Chat.Id, result, cancellationToken); }
+            }
+            catch (Exception)
+            { }
 
-            await botClient.SendTextMessageAsync(
+            await botClient.SendMessage(
                 chatId: update.Message.Chat.Id,
                 text: "Жду приватный ключ аккаунта",
                 replyMarkup: new ForceReplyMarkup { Selective = true },
@@ -180,7 +186,7 @@ namespace PririTor.Classes.Telegram
             }
             catch (Exception)
             {
-                await botClient.SendTextMessageAsync(chatId: update.Message.Chat.Id, text: "Ошибка в адресе", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: update.Message.Chat.Id, text: "Ошибка в адресе", cancellationToken: cancellationToken);
                 return string.Empty;
             }
 
@@ -200,18 +206,18 @@ namespace PririTor.Classes.Telegram
                 else if (c == ',') amount += 1;
 
             }
-            amount = decimal.Parse(msg.Replace('.', ','));
+            amount = decimal.Parse(msg.Replace('.', ','), CultureInfo.GetCultureInfo("ru-RU"));
             return amount;
         }
         public static async Task<decimal> RequestTransferAmountAsync(CallbackQuery callback, TelegramBotClient botClient, CancellationToken cancellationToken)
         {
             try
             {
-                return decimal.Parse(callback.Message.Text.Replace('.', ','));
+                return decimal.Parse(callback.Message.Text.Replace('.', ','), CultureInfo.GetCultureInfo("ru-RU"));
             }
             catch (Exception)
             {
-                await botClient.SendTextMessageAsync(chatId: callback.Message.Chat.Id, text: $"Неправильное кол-во монет", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Неправильное кол-во монет", cancellationToken: cancellationToken);
                 return 0;
             }
         }
@@ -227,18 +233,20 @@ namespace PririTor.Classes.Telegram
             {
 
                 await garsatroService.CoinsTransferWithWaitingAsync(dataForTransaction.to, dataForTransaction.amount); 
-                await botClient.SendTextMessageAsync(chatId: callback.Message.Chat.Id, text: $"Чек транзакции:\r\n\r\nОт кого: `{dataForTransaction.from}`\r\nКому: `{dataForTransaction.to}`\r\nКол-во: {dataForTransaction.amount} GARSATRO\r\nБаланс после перевода : {await garsatroService.GetAccountBalanceAsync()}", parseMode: ParseMode.Markdown, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Чек транзакции:\r\n\r\nОт кого: `{dataForTransaction.from}`\r\nКому: `{dataForTransaction.to}`\r\nКол-во: {dataForTransaction.amount} GARSATRO\r\nБаланс после перевода : {await garsatroService.GetAccountBalanceAsync()}", parseMode: ParseMode.Markdown, cancellationToken: cancellationToken);
+                if (dataForTransaction.recipientId is long recipientId and not 0)
+                    await NotifyUserForTransaction(botClient, cancellationToken, recipientId, dataForTransaction.amount, callback.Message.Chat.Username);
             }
             catch (Exception)
             {
-                await botClient.SendTextMessageAsync(chatId: callback.Message.Chat.Id, text: $"Ошибка:\r\nНе правильный адрес или нет соединения с сервером", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Ошибка:\r\nНе правильный адрес или нет соединения с сервером", cancellationToken: cancellationToken);
             }
 
         }
 
         public static async Task NotifyUserForTransaction(TelegramBotClient botClient, CancellationToken cancellationToken, long notifyChatID, decimal coins, string username)
         {
-            await botClient.SendTextMessageAsync(chatId: notifyChatID, text: $"Вам пришел перевод в размере {coins} GARSATRO, от @{username}", cancellationToken: cancellationToken);
+            await botClient.SendMessage(chatId: notifyChatID, text: $"Вам пришел перевод в размере {coins} GARSATRO, от @{username}", cancellationToken: cancellationToken);
         }
     }
 

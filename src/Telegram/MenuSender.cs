@@ -39,7 +39,7 @@ namespace PririTor.Classes.Telegram
 
             long id = userId != 0 ? userId : update.Message.Chat.Id;
 
-            var sentMessage = await botClient.SendTextMessageAsync(
+            var sentMessage = await botClient.SendMessage(
                       chatId: id,
                       text: "Я создан для быстрого использования кошелька GARSATRO. 💸\r\nЧтобы отправить валюту, введите контакт или воспользуйтесь командой.",
                       replyMarkup: menuKeyboard,
@@ -74,7 +74,7 @@ namespace PririTor.Classes.Telegram
                 id = userId;
             else
                 id = callbackQuery.Message.Chat.Id;
-            var sentMessage = await botClient.SendTextMessageAsync(
+            var sentMessage = await botClient.SendMessage(
                       chatId: id,
                       text: "Я создан для быстрого использования кошелька GARSATRO. 💸\r\nЧтобы отправить валюту, введите контакт или воспользуйтесь командой.",
                       replyMarkup: menuKeyboard,
@@ -89,7 +89,7 @@ namespace PririTor.Classes.Telegram
         {
             try
             {
-                var sendMessage = await botClient.EditMessageReplyMarkupAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, replyMarkup: menuKeyboard, cancellationToken: cancellationToken);
+                var sendMessage = await botClient.EditMessageReplyMarkup(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, replyMarkup: menuKeyboard, cancellationToken: cancellationToken);
                 await dBMenuManager.InsertOneRecordAsync(callbackQuery.Message.Chat.Id, sendMessage.MessageId);
             }
             catch (Exception)
@@ -101,7 +101,7 @@ namespace PririTor.Classes.Telegram
         {
             try
             {
-                var sendMessage =    await botClient.EditMessageReplyMarkupAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, replyMarkup: settingsKeyboard, cancellationToken: cancellationToken);
+                var sendMessage =    await botClient.EditMessageReplyMarkup(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, replyMarkup: settingsKeyboard, cancellationToken: cancellationToken);
 
                 await dBMenuManager.InsertOneRecordAsync(callbackQuery.Message.Chat.Id, sendMessage.MessageId);
             }
