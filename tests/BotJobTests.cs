@@ -88,13 +88,10 @@ namespace PririTor.Tests
             throw new TimeoutException($"no such message in chat {chat}: {string.Join(" | ", (await ChatAsync(chat)).Select(m => m.text))}");
         }
 
-        private async Task<ChatMessage> MenuAsync(long chat, string username) =>
-            await SayAsync(chat, "/start", username);
-
         [Fact]
         public async Task StartShowsTheMenuAndKeepsItsId()
         {
-            var menu = await MenuAsync(chatId, "menu_user");
+            var menu = await SayAsync(chatId, "/start", "menu_user");
 
             Assert.StartsWith(MenuText, menu.text);
             Assert.Equal(["wallet", "transfer", "settings"], menu.Buttons);
@@ -104,7 +101,7 @@ namespace PririTor.Tests
         [Fact]
         public async Task SettingsTurnsTheMenuKeyboardAndBackToMenuTurnsItBack()
         {
-            var menu = await MenuAsync(chatId, "settings_user");
+            var menu = await SayAsync(chatId, "/start", "settings_user");
 
             await PressAsync(chatId, menu.message_id, "settings", m => m.message_id == menu.message_id && m.Buttons.Contains("set_wallet"), edited: true);
             Assert.Equal(["set_wallet", "back_to_menu"], (await ChatAsync(chatId)).Single(m => m.message_id == menu.message_id).Buttons);
@@ -135,7 +132,7 @@ namespace PririTor.Tests
         public async Task WalletShowsTheAddressAndItsBalanceOnTheChain()
         {
             await bot.Accounts.InsertOneRecordAsync(chatId, Key4, $"wallet{chatId}");
-            var menu = await MenuAsync(chatId, $"wallet{chatId}");
+            var menu = await SayAsync(chatId, "/start", $"wallet{chatId}");
 
             var info = await PressAsync(chatId, menu.message_id, "wallet", m => m.text.StartsWith("Адрес"));
 
@@ -164,7 +161,7 @@ namespace PririTor.Tests
             await bot.Accounts.InsertOneRecordAsync(recipient, Key3, nickname);
             var chain = new GarsatroService();
             decimal before = await chain.GetAccountBalanceAsync(Address3);
-            var menu = await MenuAsync(chatId, sender);
+            var menu = await SayAsync(chatId, "/start", sender);
 
             var askContact = await PressAsync(chatId, menu.message_id, "transfer", m => m.from_bot);
             Assert.Equal("Введите адрес кошелька или никнейм", askContact.text);
