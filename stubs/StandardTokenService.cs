@@ -1,5 +1,5 @@
 // Stand-in for Nethereum.StandardTokenEIP20.StandardTokenService: that package is not served, so this class
-// keeps the two queries GarsatroService calls and hands them on to Nethereum.Contracts' ERC-20 service.
+// keeps the three queries GarsatroService calls and hands them on to Nethereum.Contracts' ERC-20 service.
 using System.Numerics;
 using Nethereum.Contracts.Standards.ERC20;
 
@@ -15,6 +15,8 @@ namespace Nethereum.StandardTokenEIP20
         }
 
         public Task<string> SymbolQueryAsync() => contractService.SymbolQueryAsync();
+
+        public Task<byte> DecimalsQueryAsync() => contractService.DecimalsQueryAsync();
 
         public Task<BigInteger> BalanceOfQueryAsync(string ownerAddress) => contractService.BalanceOfQueryAsync(ownerAddress);
     }

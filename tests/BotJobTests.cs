@@ -161,6 +161,7 @@ namespace PririTor.Tests
             await bot.Accounts.InsertOneRecordAsync(recipient, Key3, nickname);
             var chain = new GarsatroService();
             decimal before = await chain.GetAccountBalanceAsync(Address3);
+            await SayAsync(recipient, "/start", nickname);
             var menu = await SayAsync(chatId, "/start", sender);
 
             var askContact = await PressAsync(chatId, menu.message_id, "transfer", m => m.from_bot);
@@ -175,7 +176,29 @@ namespace PririTor.Tests
             var receipt = await PressAsync(chatId, confirm.message_id, "confirm_transfer", m => m.text.StartsWith("Чек"));
             Assert.Contains($"Кому: `{Address3}`\r\nКол-во: 2.5 GARSATRO", receipt.text);
             Assert.Equal(before + 2.5m, await chain.GetAccountBalanceAsync(Address3));
-            Assert.Equal($"Вам пришел перевод в размере 2.5 GARSATRO, от @{sender}", (await WaitForAsync(recipient, m => m.from_bot, 0)).text);
+            Assert.Equal($"Вам пришел перевод в размере 2.5 GARSATRO, от @{sender}", (await WaitForAsync(recipient, m => m.from_bot, receipt.message_id)).text);
+        }
+
+        [Fact]
+        public async Task TransferWorksWithoutAUsernameAndIsNotShownAsFailedWhenTheRecipientCantBeTold()
+        {
+            // the sender registered with a username and has since dropped it; the recipient never wrote to the bot
+            long recipient = chatId + 1;
+            await bot.Accounts.InsertOneRecordAsync(chatId, Key2, $"former{chatId}");
+            await bot.Accounts.InsertOneRecordAsync(recipient, Nethereum.Signer.EthECKey.GenerateKey().GetPrivateKey(), $"silent{chatId}");
+            var menu = await SayAsync(chatId, "/start", null);
+
+            var askContact = await PressAsync(chatId, menu.message_id, "transfer", m => m.from_bot);
+            // the button's handler deletes the menu after its prompt
+            for (int i = 0; i < 50 && (await ChatAsync(chatId)).Any(m => m.message_id == menu.message_id); i++)
+                await Task.Delay(200);
+            Assert.DoesNotContain(await ChatAsync(chatId), m => m.message_id == menu.message_id);
+            var askAmount = await SayAsync(chatId, $"@silent{chatId}", null, askContact.message_id);
+            Assert.Equal("Ожидаю данные:", askAmount.text);
+            var confirm = await SayAsync(chatId, "1", null, askAmount.message_id);
+
+            var receipt = await PressAsync(chatId, confirm.message_id, "confirm_transfer", m => m.text.StartsWith("Чек"));
+            Assert.Equal("Перевод выполнен", (await WaitForAsync(chatId, m => m.from_bot, receipt.message_id)).text);
         }
     }
 }

@@ -2,6 +2,7 @@ using Nethereum.Contracts;
 using Nethereum.Hex.HexTypes;
 using Nethereum.RPC.Eth.DTOs;
 using Nethereum.StandardTokenEIP20;
+using Nethereum.Util;
 using Nethereum.Web3;
 using Nethereum.Web3.Accounts;
 using System.Numerics;
@@ -53,7 +54,7 @@ namespace PririTor.Classes.Netherium_Service
             }
             else
             {
-                return symbol + " " + Web3.Convert.FromWei(balance).ToString();
+                return symbol + " " + Web3.Convert.FromWei(balance, await tokenService.DecimalsQueryAsync()).ToString();
             }
         }
         public async Task<Transaction[]> GetTransactionsAsync()
@@ -72,7 +73,7 @@ namespace PririTor.Classes.Netherium_Service
 
         public async Task<TransactionReceipt> CoinsTransferWithWaitingAsync(string transferTo, decimal amount)
         {
-            int gasForTransfer = 1;
+            decimal gasForTransfer = Web3.Convert.FromWei((await web3.Eth.GasPrice.SendRequestAsync()).Value, UnitConversion.EthUnit.Gwei);
             var receipt = await web3.Eth.GetEtherTransferService()
                 .TransferEtherAndWaitForReceiptAsync(transferTo, amount, gasForTransfer);
 

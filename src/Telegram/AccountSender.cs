@@ -25,7 +25,8 @@ namespace PririTor.Classes.Telegram
                 replyMarkup: new ForceReplyMarkup { Selective = true, InputFieldPlaceholder = "Адрес кошелька/ник аккаунта" },
                 cancellationToken: cancellationToken
                 );
-            await accountManager.UpdateUserNameAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.Chat.Username.Replace("@", ""));
+            if (callbackQuery.Message.Chat.Username != null)
+                await accountManager.UpdateUserNameAsync(callbackQuery.Message.Chat.Id, callbackQuery.Message.Chat.Username.Replace("@", ""));
             try
             {
                 await botClient.DeleteMessage(callbackQuery.Message.Chat.Id, callbackQuery.Message.MessageId, cancellationToken);
@@ -37,7 +38,8 @@ namespace PririTor.Classes.Telegram
         public static async Task TransferCoinsAsync(TelegramBotClient botClient, DBAccountManager accountManager, Update update, CancellationToken cancellationToken)
         {
             await RequestTransferAddressAsync(accountManager, update, botClient, cancellationToken);
-            await accountManager.UpdateUserNameAsync(update.Message.Chat.Id, update.Message.Chat.Username.Replace("@", ""));
+            if (update.Message.Chat.Username != null)
+                await accountManager.UpdateUserNameAsync(update.Message.Chat.Id, update.Message.Chat.Username.Replace("@", ""));
             await botClient.SendMessage(
                 chatId: update.Message.Chat.Id,
                 text: $"Ожидаю данные:",
@@ -229,17 +231,19 @@ namespace PririTor.Classes.Telegram
             //создание экземпляра GarsatroService с передачей ключа
             GarsatroService garsatroService = new GarsatroService(privateKey);
             //отправка транзакции
+            bool transferred = false;
             try
             {
 
                 await garsatroService.CoinsTransferWithWaitingAsync(dataForTransaction.to, dataForTransaction.amount); 
+                transferred = true;
                 await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Чек транзакции:\r\n\r\nОт кого: `{dataForTransaction.from}`\r\nКому: `{dataForTransaction.to}`\r\nКол-во: {dataForTransaction.amount} GARSATRO\r\nБаланс после перевода : {await garsatroService.GetAccountBalanceAsync()}", parseMode: ParseMode.Markdown, cancellationToken: cancellationToken);
                 if (dataForTransaction.recipientId is long recipientId and not 0)
                     await NotifyUserForTransaction(botClient, cancellationToken, recipientId, dataForTransaction.amount, callback.Message.Chat.Username);
             }
             catch (Exception)
             {
-                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: $"Ошибка:\r\nНе правильный адрес или нет соединения с сервером", cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId: callback.Message.Chat.Id, text: transferred ? "Перевод выполнен" : $"Ошибка:\r\nНе правильный адрес или нет соединения с сервером", cancellationToken: cancellationToken);
             }
 
         }

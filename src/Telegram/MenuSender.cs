@@ -45,7 +45,7 @@ namespace PririTor.Classes.Telegram
                       replyMarkup: menuKeyboard,
                       cancellationToken: cancellationToken);
 
-            await dBMenuManager.InsertOneRecordAsync(update.Message.Chat.Id, sentMessage.MessageId);
+            await dBMenuManager.InsertOneRecordAsync(id, sentMessage.MessageId);
 
         }
         private static readonly InlineKeyboardMarkup settingsKeyboard = new(
@@ -81,7 +81,7 @@ namespace PririTor.Classes.Telegram
                       cancellationToken: cancellationToken);
 
 
-            await dBMenuManager.InsertOneRecordAsync(callbackQuery.Message.Chat.Id, sentMessage.MessageId);
+            await dBMenuManager.InsertOneRecordAsync(id, sentMessage.MessageId);
 
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for the Telegram Bot API server, which can't be reached here. It listens on 127.0.0.1:8081, or the
 // port given as the first argument, and keeps each chat's messages and the queued updates in memory.
 // Bot side, as Telegram.Bot calls it: POST /bot{token}/{method} for getUpdates, sendMessage, deleteMessage,
-// editMessageReplyMarkup and answerCallbackQuery.
+// editMessageReplyMarkup and answerCallbackQuery. As on Telegram, the bot can't write first to a user who never
+// wrote to it.
 // User side, for tests and for a person with curl: POST /user/sendMessage, POST /user/pressButton, GET /user/chat.
 using System.Text.Json.Nodes;
 
@@ -30,6 +31,8 @@ app.MapPost("/{botToken}/{method}", async (string botToken, string method, HttpR
         switch (method)
         {
             case "sendMessage":
+                if (!chats.ContainsKey(chatId))
+                    return Error(400, "Bad Request: chat not found");
                 var sent = NewMessage(chatId, Bot(), body["text"]!.ToString());
                 if (body["reply_markup"]?["inline_keyboard"] != null)
                     sent["reply_markup"] = body["reply_markup"]!.DeepClone();
