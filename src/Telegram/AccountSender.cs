@@ -109,7 +109,6 @@ namespace PririTor.Classes.Telegram
         {
             try
             {
-                var config = new ConfigReader();
                 var garsatroService = new GarsatroService();
 
                 // Получение адреса кошелька из базы данных

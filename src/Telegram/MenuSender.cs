@@ -2,7 +2,6 @@ using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.ReplyMarkups;
 using PririTor.Classes.MongoDB;
-using static System.Net.Mime.MediaTypeNames;
 
 
 namespace PririTor.Classes.Telegram
