@@ -160,12 +160,12 @@ namespace PririTor.Classes.MongoDB
         {
             if (!await CheckUserNameForUniqueAsync(username))
                 return string.Empty;
-            var BsonID = new BsonDocument
+            var usernameBsonDocument = new BsonDocument
              {
             { "username", username }
              };
 
-            return (await users.Find(BsonID).FirstAsync())["address"].ToString()!;
+            return (await users.Find(usernameBsonDocument).FirstAsync())["address"].ToString()!;
         }
         public async Task<bool> CheckAddressForUniqueAsync(string address)
         {
@@ -197,12 +197,12 @@ namespace PririTor.Classes.MongoDB
         {
             if (!await CheckUserNameForUniqueAsync(nickname))
                 return 0;
-            var addressBsonDocument = new BsonDocument
+            var nicknameBsonDocument = new BsonDocument
              {
             { "username", nickname }
              };
 
-            return long.Parse((await users.Find(addressBsonDocument).FirstAsync())["userId"].ToString()!);
+            return long.Parse((await users.Find(nicknameBsonDocument).FirstAsync())["userId"].ToString()!);
         }
         public async Task<string> GetPrivateKeyByUserID(long userID)
         {
@@ -221,12 +221,12 @@ namespace PririTor.Classes.MongoDB
 
             if (!await CheckAddressForUniqueAsync(address))
                 return string.Empty;
-            var BsonID = new BsonDocument
+            var addressBsonDocument = new BsonDocument
              {
             { "address", address }
              };
 
-            return (await users.Find(BsonID).FirstAsync())["username"].ToString()!;
+            return (await users.Find(addressBsonDocument).FirstAsync())["username"].ToString()!;
         }
         }
 }
